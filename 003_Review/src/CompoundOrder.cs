@@ -1,7 +1,6 @@
 using NDde;
 using NDde.Client;
 using Agilent.MassSpectrometry.DataAnalysis;
-using static Review.TextEncoding;
 
 namespace Review {
     /// <summary>

@@ -148,7 +148,7 @@ namespace Review
             {
                 try
                 {
-                    var ds = ZipDataSet.ReadFromZip(f);
+                    var ds = ReviewSheet.Utilities.ZipDataSet.ReadFromZip(f);
                     var licensetable = ds.Tables["License"];
                     if (licensetable != null)
                     {

@@ -7,10 +7,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
-using Review.Dataset;
-using Review.Forms;
-using Configuration = Review.Dataset.Configuration;
-using Value = Review.Dataset.Value;
 
 namespace Review {
     /// <summary>

@@ -2,10 +2,6 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
-using Review.Dataset;
-using Value = Review.Dataset.Value;
-using Configuration = Review.Dataset.Configuration;
-using Review.Forms;
 
 namespace Review {
     /// <summary>

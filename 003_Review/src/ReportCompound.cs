@@ -4,10 +4,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
-using Review.Dataset;
-using Review.Forms;
-using Configuration = Review.Dataset.Configuration;
-using Value = Review.Dataset.Value;
 
 namespace Review {
     /// <summary>

@@ -163,7 +163,7 @@ namespace Review {
                 // The rows are ordered by descending ID, so when names repeat, the last assignment
                 // wins and each name maps to its lowest ID. Null names are keyed as an empty
                 // string.
-                Ds.Tables["TargetCompound"].AsDataView().ToTable(true, "CompoundID", "CompoundName", "UserDefined").AsEnumerable().OrderByDescending(r => (short)r["CompoundID"]).ToList().ForEach(r => {
+                new DataView(Ds.Tables["TargetCompound"]).ToTable(true, "CompoundID", "CompoundName", "UserDefined").AsEnumerable().OrderByDescending(r => (short)r["CompoundID"]).ToList().ForEach(r => {
                     CompoundNames[r.IsNull("CompoundName") ? "" : (string)r["CompoundName"]] = (short)r["CompoundID"];
                     CompoundUserDefined[r.IsNull("UserDefined") ? "" : (string)r["UserDefined"]] = (short)r["CompoundID"];
                 });
@@ -172,7 +172,7 @@ namespace Review {
                 SampleNames = new Dictionary<string, short>();
                 SampleUserDefined = new Dictionary<string, short>();
                 WaitForm.AppendStart("Batch Table");
-                Ds.Tables["Batch"].AsDataView().ToTable(true, "SampleID", "DataFileName", "SampleName", "UserDefined").AsEnumerable().OrderByDescending(r => (short)r["SampleID"]).ToList().ForEach(r => {
+                new DataView(Ds.Tables["Batch"]).ToTable(true, "SampleID", "DataFileName", "SampleName", "UserDefined").AsEnumerable().OrderByDescending(r => (short)r["SampleID"]).ToList().ForEach(r => {
                     DataFileNames[r.IsNull("DataFileName") ? "" : (string)r["DataFileName"]] = (short)r["SampleID"];
                     SampleNames[r.IsNull("SampleName") ? "" : (string)r["SampleName"]] = (short)r["SampleID"];
                     SampleUserDefined[r.IsNull("UserDefined") ? "" : (string)r["UserDefined"]] = (short)r["SampleID"];
@@ -180,7 +180,7 @@ namespace Review {
                 WaitForm.AppendDone("Batch Table");
                 WaitForm.AppendStart("Level Table");
                 LevelNames = new Dictionary<string, short>();
-                Ds.Tables["Calibration"].AsDataView().ToTable(true, "LevelID", "LevelName").AsEnumerable().OrderByDescending(r => (short)r["LevelID"]).ToList().ForEach(r => {
+                new DataView(Ds.Tables["Calibration"]).ToTable(true, "LevelID", "LevelName").AsEnumerable().OrderByDescending(r => (short)r["LevelID"]).ToList().ForEach(r => {
                     LevelNames[r.IsNull("LevelName") ? "" : (string)r["LevelName"]] = (short)r["LevelID"];
                 });
                 WaitForm.AppendDone("Level Table");

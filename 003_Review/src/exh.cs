@@ -13,7 +13,7 @@ namespace Review {
 
         public string Field;
 
-        public CellItem(string field, string title, string format, XlHAlign halign) {
+        public CellItem(string field, string title, string format = "", XlHAlign halign = XlHAlign.xlHAlignGeneral) {
             Field = field;
             _title = title;
             _format = format;
@@ -64,7 +64,7 @@ namespace Review {
         /// indexed item is not a Range.
         /// </summary>
         public static Range SetFormula(this Range range, int row, int column,
-            string formula, string fontStyle, string numberFormat, XlHAlign halign) {
+            string formula, string fontStyle = "", string numberFormat = "", XlHAlign halign = XlHAlign.xlHAlignGeneral) {
             var cell = range.Cells[row, column] as Range;
             if (cell == null)
                 return null;

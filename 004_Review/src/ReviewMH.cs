@@ -315,6 +315,26 @@ namespace Review
             }
         }
         /// <summary>
+        /// Called when the Excel add-in reports a newly selected cell: the sample and compound of
+        /// that cell are read through the names SampleIDs and CompoundIDs, keeping the current ones
+        /// where none is found, and made current in MassHunter while navigation is linked.
+        /// </summary>
+        public void NavigateFromExcel()
+        {
+            try
+            {
+                Worksheet ws = (Worksheet)this.OXl.ActiveSheet;
+                Range cell = this.OXl.ActiveCell;
+                short sampleId = MyIntersect(ws, cell, "SampleIDs", AddIn.IuiState.CurrentSampleId);
+                short compoundId = MyIntersect(ws, cell, "CompoundIDs", AddIn.IuiState.CurrentCompoundId);
+                if (AddIn.LinkedNavigation)
+                {
+                    AddIn.IuiState.Navigate(sampleId, compoundId);
+                }
+            }
+            catch { }
+        }
+        /// <summary>
         /// Takes the nearest area of the named range to the left on the cell's row and reads that
         /// column on the cell's row. If there is none, it takes the nearest area above and reads
         /// that row in the cell's column. Any failure returns def.

@@ -1,9 +1,6 @@
 using System;
 using System.Linq;
 using Microsoft.Office.Interop.Excel;
-using AppCommandContext;
-using ReviewDatasetAddon;
-using DialogService;
 
 namespace Review.Starter {
     /// <summary>

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Office.Interop.Excel;
-using AppCommandContext;
-using ReviewDatasetAddon;
-using DialogService;
 
 namespace Review.Starter {
     /// <summary>
