@@ -140,15 +140,23 @@ namespace Review.Tests {
         }
 
         [Fact]
-        public void UnlicensedInstrumentOnOldDataDoesNotBlock() {
-            var batch = CopyBatch((ds, folder) => {
-                Directory.CreateDirectory(Path.Combine(folder, "Cal1.d"));
-                File.WriteAllText(Path.Combine(folder, "Cal1.d", "PRE_POST.INI"), "[x]\nSerial_N=US99999999\n");
-            });
-            var messages = Answering(() => Excel(batch, 1, 2));
-            Assert.Empty(messages);
-            Assert.False(LicenseForm.BlockUsage);
-            Assert.Contains("US99999999", File.ReadAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Review", "withoutlicense.txt")));
+        public void UnlicensedInstrumentsOnOldDataAreListedNotBlocked() {
+            // The serial comes from PRE_POST.INI, or else from the acquisition method's instrument
+            // configuration.
+            var sources = new[] {
+                ("PRE_POST.INI", "[x]\nSerial_N=US99999991\n", "US99999991"),
+                (Path.Combine("ACQ.M", "RapidControl.InstrumentConfig.xml"), "<c>&lt;strSerialNumber&gt;SG99999992&lt;/strSerialNumber&gt;</c>", "SG99999992")
+            };
+            foreach (var (file, text, serial) in sources) {
+                var batch = CopyBatch((ds, folder) => {
+                    var path = Path.Combine(folder, "Cal1.d", file);
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    File.WriteAllText(path, text);
+                });
+                Assert.Empty(Answering(() => Excel(batch, 1, 2)));
+                Assert.False(LicenseForm.BlockUsage);
+                Assert.Contains(serial, File.ReadAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Review", "withoutlicense.txt")));
+            }
         }
 
         [Fact]

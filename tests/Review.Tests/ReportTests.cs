@@ -31,6 +31,26 @@ namespace Review.Tests {
         }
 
         [Fact]
+        public void ReportRulesNameTheFilesAndChooseTheSheets() {
+            Assert.Equal("a⁄b_c", Report.MakeValidFileName("a/b\0c"));
+            Assert.Equal("_", Report.MakeValidFileName("\0", null));
+            Assert.Equal("Sheet_with_brackets_and_", Report.MakeValidSheetName("Sheet[with]brackets/and/more"));
+            Template(out var excel);
+            var wb = excel.ActiveWorkbook;
+            var row = ReviewEx.DataSet.Ds.Tables["Batch"].Select("SampleID=4").Single();
+            Assert.Equal(Path.Combine("/r", "Group A_Sample 1_Sample1.xlsx"), Report.GetSampleReportFileName("/r", wb, row));
+            // A sheet goes into the report unless its ADDTOREPORT name says false, in any language.
+            var ws = excel.Sheet();
+            Assert.True(Report.AddToReport(ws, wb));
+            ws.Names.Add("ADDTOREPORT", "=FALSCH");
+            Assert.False(Report.AddToReport(ws, wb));
+            // A REPORTSHEETNAME on the first sheet names the report.
+            excel.At("B2").Value = "Run 7";
+            ws.Names.Add("REPORTSHEETNAME", excel.At("B2"));
+            Assert.Equal(Path.Combine("/r", "Run 7.xlsx"), Report.GetCompoundReportFileName("/r", wb, row));
+        }
+
+        [Fact]
         public void ReportsAskForASavedTemplate() {
             var excel = Excel(CopyBatch(), 1, 2);
             foreach (var report in Reports)
