@@ -55,11 +55,6 @@ public class Range {
         set => Put(value);
     }
 
-    public object Value2 {
-        get => Get(c => c?.Value is DateTime d ? d.ToOADate() : c?.Value);
-        set => Put(value);
-    }
-
     /// <summary>The first cell's formula, or its value as text. Setting text without "=" enters a value.</summary>
     public string Formula {
         get => A1.Text(Sheet.Find(F[0], F[1]));
