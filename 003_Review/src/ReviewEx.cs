@@ -25,8 +25,6 @@ namespace Review {
         const string DdeService = "ReviewMH", DdeTopic = "Selection";
         // The mark the Hide command writes and the HideIf functions return.
         const string HideMark = "HIDE";
-        // The field prefixes AddPrefixFields merges into the TargetCompound table.
-        static readonly string[] Prefixes = { "S", "P", "I", "IP", "Q1", "Q2", "Q3", "Q4", "Q1P", "Q2P", "Q3P", "Q4P" };
 
         public static Application OXl;
         public static Workbooks Wbs;
@@ -149,12 +147,12 @@ namespace Review {
         public static object TargetCompound(string field, object sample, object compound) {
             if (Blocked) return ExcelError.ExcelErrorNA;
             // A prefixed field such as P.FinalConcentration is merged into the compound table on
-            // first use.
-            var table = DataSet.Ds.Tables["TargetCompound"];
-            foreach (var prefix in Prefixes) {
-                var fields = new PrefixedFields(prefix);
+            // first use; AddPrefixFields knows the prefixes.
+            var dot = field.IndexOf('.');
+            if (dot > 0) {
+                var fields = new PrefixedFields(field.Substring(0, dot).ToUpperInvariant());
                 fields.AddFromString(field);
-                DataSet.AddPrefixFields(table, fields);
+                DataSet.AddPrefixFields(DataSet.Ds.Tables["TargetCompound"], fields);
             }
             return Lookup("TargetCompound", field, $"SampleID={IdOf(sample, DataSet.DataFileNames)} AND CompoundID={IdOf(compound, DataSet.CompoundNames)}");
         }
