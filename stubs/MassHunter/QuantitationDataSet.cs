@@ -77,11 +77,16 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative {
             public short SampleID => (short)this["SampleID"];
         }
 
-        public class TargetCompoundRow : DataRow {
-            internal TargetCompoundRow(DataRowBuilder rb) : base(rb) { }
+        /// <summary>The key columns every row of a compound's results carries.</summary>
+        public abstract class CompoundKeyRow : DataRow {
+            internal CompoundKeyRow(DataRowBuilder rb) : base(rb) { }
             public short BatchID => (short)this["BatchID"];
             public short SampleID => (short)this["SampleID"];
             public short CompoundID => (short)this["CompoundID"];
+        }
+
+        public class TargetCompoundRow : CompoundKeyRow {
+            internal TargetCompoundRow(DataRowBuilder rb) : base(rb) { }
             public short PrimaryHitPeakID => (short)this["PrimaryHitPeakID"];
             public bool IsPrimaryHitPeakIDNull() => IsNull("PrimaryHitPeakID");
             public short ISTDCompoundID => (short)this["ISTDCompoundID"];
@@ -91,30 +96,21 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative {
             public BatchRow BatchRowParent => (BatchRow)GetParentRow(Table.DataSet.Relations["FK_Batch_TargetCompound"]);
         }
 
-        public class PeakRow : DataRow {
+        public class PeakRow : CompoundKeyRow {
             internal PeakRow(DataRowBuilder rb) : base(rb) { }
-            public short BatchID => (short)this["BatchID"];
-            public short SampleID => (short)this["SampleID"];
-            public short CompoundID => (short)this["CompoundID"];
             public short PeakID => (short)this["PeakID"];
             public double CalculatedConcentration { get => (double)this["CalculatedConcentration"]; set => this["CalculatedConcentration"] = value; }
             public bool IsCalculatedConcentrationNull() => IsNull("CalculatedConcentration");
             public double FinalConcentration { get => (double)this["FinalConcentration"]; set => this["FinalConcentration"] = value; }
         }
 
-        public class TargetQualifierRow : DataRow {
+        public class TargetQualifierRow : CompoundKeyRow {
             internal TargetQualifierRow(DataRowBuilder rb) : base(rb) { }
-            public short BatchID => (short)this["BatchID"];
-            public short SampleID => (short)this["SampleID"];
-            public short CompoundID => (short)this["CompoundID"];
             public short QualifierID => (short)this["QualifierID"];
         }
 
-        public class PeakQualifierRow : DataRow {
+        public class PeakQualifierRow : CompoundKeyRow {
             internal PeakQualifierRow(DataRowBuilder rb) : base(rb) { }
-            public short BatchID => (short)this["BatchID"];
-            public short SampleID => (short)this["SampleID"];
-            public short CompoundID => (short)this["CompoundID"];
             public short QualifierID => (short)this["QualifierID"];
             public short PeakID => (short)this["PeakID"];
         }
