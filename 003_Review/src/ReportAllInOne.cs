@@ -102,10 +102,10 @@ namespace Review
 
                 var orderFieldName = string.Format("{0}", CompoundReportAllInOneForm.CompoundOrder);
                 // Compound mode takes only the rows of the current sample, ordered by the user's
-                // chosen field with nulls as empty, then by compound name. Batch mode takes every
+                // chosen field with empty values first, then by compound name. Batch mode takes every
                 // row in acquisition order.
                 sampleList = dt.AsEnumerable().Where(dr => dr.Field<short>("SampleID") == ReviewEx.SampleId)
-                    .OrderBy(dr => !dr.IsNull(orderFieldName) ? dr.Field<object>(orderFieldName) : "")
+                    .OrderBy(dr => !dr.IsNull(orderFieldName) ? dr.Field<object>(orderFieldName) : null)
                     .ThenBy(dr => dr.IsNull("CompoundName") ? "" : dr.Field<string>("CompoundName")).ToList();
             }
             else

@@ -200,7 +200,7 @@ namespace Review {
 
         [ExcelFunction(Name = "MH.HideIfBlank")]
         public static object HideIfBlank(object value) {
-            return Mark(value, v => $"{v}" == "");
+            return Mark(value, v => v is ExcelEmpty || $"{v}" == "");
         }
 
         // A range counts when every one of its cells does.

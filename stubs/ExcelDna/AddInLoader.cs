@@ -28,7 +28,7 @@ internal sealed class AddInLoader : IRibbonUI {
         ExcelDnaUtil.Application = application;
         var folder = Path.GetDirectoryName(Path.GetFullPath(path));
         var types = dna.Elements().Where(e => e.Name.LocalName == "ExternalLibrary")
-            .SelectMany(e => Assembly.LoadFrom(Path.Combine(folder, (string)e.Attribute("Path"))).GetExportedTypes())
+            .SelectMany(e => Load(Path.Combine(folder, (string)e.Attribute("Path")), (bool?)e.Attribute("LoadFromBytes") == true).GetExportedTypes())
             .ToList();
         var loader = new AddInLoader();
         foreach (var m in types.SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static))) {
@@ -53,6 +53,9 @@ internal sealed class AddInLoader : IRibbonUI {
         }
         return loader;
     }
+
+    /// <summary>From the file's bytes, which leaves the assembly without a Location, or from the file.</summary>
+    static Assembly Load(string file, bool fromBytes) => fromBytes ? Assembly.Load(File.ReadAllBytes(file)) : Assembly.LoadFrom(file);
 
     /// <summary>Calls the callbacks the ribbon XML names for a click on the control; false if the id is not in it.</summary>
     internal bool Press(string id) {

@@ -35,6 +35,12 @@ namespace ExcelDna.Integration {
         ExcelErrorNA = 42,
     }
 
+    /// <summary>What a blank cell hands to an object parameter, alone or inside an object[,].</summary>
+    public sealed class ExcelEmpty {
+        public static readonly ExcelEmpty Value = new ExcelEmpty();
+        ExcelEmpty() { }
+    }
+
     /// <summary>A reference to calling cells; none exists here, as no cell calls the add-in's code.</summary>
     public sealed class ExcelReference {
         ExcelReference() { }

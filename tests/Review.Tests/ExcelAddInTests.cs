@@ -93,6 +93,7 @@ namespace Review.Tests {
             // A range counts when each of its cells does.
             Assert.Equal("", excel.Run("MH.HideIfBlank", new object[,] { { "", "x" } }));
             Assert.Equal("HIDE", excel.Run("MH.HideIfBlank", new object[,] { { "", "" } }));
+            Assert.Equal("HIDE", excel.Run("MH.HideIfBlank", new object[,] { { ExcelEmpty.Value, ExcelEmpty.Value } }));
         }
 
         [Fact]

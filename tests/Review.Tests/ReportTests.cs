@@ -93,12 +93,15 @@ namespace Review.Tests {
         public void AllInOneReportsAskForTheCompoundOrder() {
             Template(out var excel);
             var windows = Answering(() => excel.PressRibbonControl("btnReportCompoundAllInOne"), form => {
-                form.Controls.OfType<ComboBox>().Single().SelectedItem = CompoundOrder.RetentionTime;
+                form.Controls.OfType<ComboBox>().Single().SelectedItem = CompoundOrder.ISTDCompoundID;
                 Ok(form);
             });
-            Assert.Equal(CompoundOrder.RetentionTime, CompoundReportAllInOneForm.CompoundOrder);
+            Assert.Equal(CompoundOrder.ISTDCompoundID, CompoundReportAllInOneForm.CompoundOrder);
             Assert.Equal("Compound report all in one", windows[0]);
-            // The next windows tell of the stop at Mono's Marshal call.
+            // The ISTD has no ISTDCompoundID; the ordering takes it all the same, so the combined
+            // workbook, added after it, is open, and the next windows tell of the stop at Mono's
+            // Marshal call.
+            Assert.True(excel.Workbooks.Count > 1);
             Assert.True(windows.Count > 1);
             Assert.Single(Answering(() => excel.PressRibbonControl("btnReportCompoundAllInOne"), Cancel));
             Assert.NotEmpty(Answering(() => excel.PressRibbonControl("btnReportSampleAllInOne")));
