@@ -51,7 +51,7 @@ public class Range {
 
     /// <summary>One cell's value, or a 1-based object[,] of the first area. Numbers are doubles; a formula cell gives what it holds (nothing is computed).</summary>
     public object Value {
-        get => Get(c => c?.Value);
+        get => Get();
         set => Put(value);
     }
 
@@ -158,12 +158,12 @@ public class Range {
         });
     }
 
-    object Get(Func<Cell, object> value) {
-        if (Height == 1 && Width == 1) return value(Sheet.Find(F[0], F[1]));
+    object Get() {
+        if (Height == 1 && Width == 1) return Sheet.Find(F[0], F[1])?.Value;
         var result = Array.CreateInstance(typeof(object), new[] { Height, Width }, new[] { 1, 1 });
         for (var r = 0; r < Height; r++)
             for (var c = 0; c < Width; c++)
-                result.SetValue(value(Sheet.Find(F[0] + r, F[1] + c)), r + 1, c + 1);
+                result.SetValue(Sheet.Find(F[0] + r, F[1] + c)?.Value, r + 1, c + 1);
         return result;
     }
 

@@ -141,7 +141,7 @@ public class _Workbook {
             _password == null ? null : new XAttribute("password", _password),
             SheetList.Select(s => s.ToXml()),
             NameList.Select(n => new XElement("Name", new XAttribute("name", n.Local),
-                n.Scope == null ? null : new XAttribute("sheet", n.Scope.Name), new XAttribute("refersTo", n.RefersTo))))
+                n.Scope == null ? null : new XAttribute("sheet", n.Scope.Name), new XAttribute("refersTo", n.Value))))
             .Save(path);
     }
 
@@ -219,12 +219,11 @@ internal sealed class NameImpl : Name {
     }
 
     public string Name => Scope == null ? Local : A1.Quote(Scope.Name) + "!" + Local;
-    public string Value => RefersTo;
-    internal string RefersTo => Refs == null ? Constant
+    public string Value => Refs == null ? Constant
         : Refs.Count == 0 || Refs.Any(r => r.Item1.Book == null) ? "=#REF!"
         : "=" + string.Join(",", Refs.Select(r => A1.Quote(r.Item1.Name) + "!" + A1.Format(r.Item2, true, true)));
 
-    public Range RefersToRange => Refs != null && RefersTo != "=#REF!" && Refs.All(r => r.Item1 == Refs[0].Item1)
+    public Range RefersToRange => Refs != null && Value != "=#REF!" && Refs.All(r => r.Item1 == Refs[0].Item1)
         ? new Range(Refs[0].Item1, Refs.Select(r => r.Item2))
         : throw A1.Err($"The name {Name} refers to no range.");
 

@@ -28,7 +28,6 @@ static class ExcelHost
         else excel.Workbooks.Add();
         short sample = short.Parse(args[1]), compound = short.Parse(args[2]);
         excel.Run("MH.OnBatchFileChanged", Path.GetFullPath(args[0]), sample, compound);
-        excel.Run("MH.OnSelectionChanged", sample, compound);
         foreach (var control in args.Skip(4))
         {
             Console.WriteLine("Pressing " + control);
