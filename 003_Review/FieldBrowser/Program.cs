@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 using System.Windows.Forms;
 
 namespace Review {
@@ -17,8 +18,9 @@ namespace Review {
             var fields = new DataSet();
             fields.ReadXml(args[0]);
             // The form reads the catalogue from the add-in's data set. The catalogue file is no
-            // batch, so the data set holds the catalogue alone.
-            ReviewEx.DataSet = new ReviewDataSet(args[0]) { Fds = fields };
+            // batch, so the data set is made without loading one and holds the catalogue alone.
+            ReviewEx.DataSet = (ReviewDataSet) FormatterServices.GetUninitializedObject(typeof(ReviewDataSet));
+            ReviewEx.DataSet.Fds = fields;
             var browser = new FieldBrowser();
             // Excel's window, where one exists, owns the browser so it stays over Excel.
             if (args.Length > 1 && long.TryParse(args[1], out var handle) && handle != 0)

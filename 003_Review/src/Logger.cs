@@ -15,9 +15,9 @@ namespace Review {
 
     public static void Write(Exception ex) {
       StackTrace st = new StackTrace(ex, true);
-      // Frame 1 is used when the trace has any frames, so a trace with exactly one frame asks for
-      // a frame past the end.
-      int n = st.FrameCount > 0 ? 1 : 0;
+      // Frame 1 is used when the trace has more than one frame, else frame 0, the method that
+      // threw and caught.
+      int n = st.FrameCount > 1 ? 1 : 0;
       StackFrame stackFrame = st.GetFrame(n);
       // Only the first line of the exception text is logged, cutting off the inner stack trace.
       DoWrite(ex.ToString().Split('\r')[0], stackFrame.GetMethod().Name, stackFrame.GetFileName(),

@@ -120,13 +120,14 @@ namespace Review
       ReviewEx.OXl.DisplayAlerts = false;
       ReviewEx.OXl.Visible = true;
       ReviewEx.OXl.Caption = "[REPORTING]";
+      // The temporary file is the channel to ProgressMonitor: its text is the progress caption,
+      // and its deletion by the monitor signals a cancel.
+      var fileName = Path.GetTempFileName();
+      Workbook report = null;
       try
       {
         var reportIndex = 0;
         var reportCount = compoundRows.Count;
-        // The temporary file is the channel to ProgressMonitor: its text is the progress caption,
-        // and its deletion by the monitor signals a cancel.
-        var fileName = Path.GetTempFileName();
         var executionPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
         // Write a message to the progressFileName text file. This is
@@ -159,7 +160,7 @@ namespace Review
           ReviewEx.OXl.ActiveWorkbook.SaveCopyAs(reportName);
           PerformanceLog("RC 3"); // Copy saved
 
-          var report = ReviewEx.Wbs.Open(reportName);
+          report = ReviewEx.Wbs.Open(reportName);
           PerformanceLog("RC 4"); // Opened reports (explore)
 
           // Save the row number of the row pertaining to this target compound.
@@ -198,6 +199,28 @@ namespace Review
           PerformanceLog("RC 8"); // Processed event
         }
 
+        // Errors are logged and told, not rethrown, and the folder is not opened when one occurs.
+        ExploreReports(reportsFolder);
+      }
+      catch (Exception ex)
+      {
+        // The report being made is closed, so the Saved flags below line up again.
+        try
+        {
+          report?.Close(false);
+        }
+        catch { }
+        // Avoid second exception, maybe a COM error for cancelling.
+        try
+        {
+          ReviewEx.OXl.Caption = "Review";
+        }
+        catch { }
+        Logger.Write(ex);
+        MessageBox.Show($"The reports are incomplete: {ex.Message}", "Review for MassHunter", MessageBoxButtons.OK, MessageBoxIcon.Error);
+      }
+      finally
+      {
         // Remove the temporary file, the ProgressMonitor cannot do that.
         try
         {
@@ -210,21 +233,6 @@ namespace Review
         {
         }
 
-        // Errors are logged, not rethrown, and the folder is not opened when one occurs.
-        ExploreReports(reportsFolder);
-      }
-      catch (Exception ex)
-      {
-        // Avoid second exception, maybe a COM error for cancelling.
-        try
-        {
-          ReviewEx.OXl.Caption = "Review";
-        }
-        catch { }
-        Logger.Write(ex);
-      }
-      finally
-      {
         // Avoid second exception, maybe a COM error for cancelling.
         try
         {

@@ -53,15 +53,14 @@ namespace Review
       foreach (Microsoft.Office.Interop.Excel.Name item in ReviewEx.OXl.ActiveWorkbook.Names)
       {
         if (item.Name.Equals("SampleID", StringComparison.InvariantCultureIgnoreCase)
-          && short.TryParse(item.Value.Replace("=", ""), out sampleId))
+          && short.TryParse(item.Value.Replace("=", ""), out var id))
         {
+          sampleId = id;
           break;
         }
       }
 
-      // If there is no SampleID name or it does not parse as a short, sampleId stays negative;
-      // TryParse writes 0 on failure, so a non-numeric value that ends the loop on the last name
-      // leaves 0, not -1.
+      // If there is no SampleID name or it does not parse as a short, sampleId stays negative.
       if (sampleId < 0)
         return;
 
@@ -139,6 +138,13 @@ namespace Review
           }
           catch { }
           Logger.Write(ex);
+          // The copy left behind is no report, so it is not copied to the reports folder.
+          try
+          {
+            File.Delete(reportName);
+          }
+          catch { }
+          MessageBox.Show($"The report failed: {ex.Message}", "Review for MassHunter", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         finally
         {

@@ -194,8 +194,9 @@ namespace Review {
         }
 
         /// <summary>
-        /// Looks for the name at sheet level first, then in any name ending with the given text. A
-        /// name that refers to no range returns its formula text, such as "=FALSE".
+        /// Looks for the name at sheet level first, then in any name ending with the given text,
+        /// the sheet's names before the workbook-level ones (the workbook's names without a
+        /// "Sheet!" part). A name that refers to no range returns its formula text, such as "=FALSE".
         /// </summary>
         public static object GetValueByNamePreferSheet(Worksheet ws, Workbook wb, string name) {
             if (ws == null) return null;
@@ -203,7 +204,7 @@ namespace Review {
                 return ws.Range[name].Value;
             }
             catch { }
-            foreach (Names names in new []{ws.Names}) {
+            foreach (var names in new []{ws.Names.Cast<Microsoft.Office.Interop.Excel.Name>(), wb.Names.Cast<Microsoft.Office.Interop.Excel.Name>().Where(n => !n.Name.Contains("!"))}) {
                 foreach (Microsoft.Office.Interop.Excel.Name n in names) {
                     if (n.Name.EndsWith(name, StringComparison.InvariantCultureIgnoreCase)) {
                         try {
@@ -227,7 +228,7 @@ namespace Review {
         /// <summary>
         /// A REPORTSHEETNAME on the template overrides the default name "group_sample_datafile".
         /// The group part and its underscore are left out when the group is empty. The extension
-        /// follows the active template.
+        /// of the active template is appended, so a dot in the name stays.
         /// </summary>
         public static string GetSampleReportFileName(string folder, Workbook wb, DataRow dr) {
             var name = GetReportName(wb);
@@ -241,7 +242,7 @@ namespace Review {
                 name = MakeValidFileName(name);
             }
 
-            return Path.ChangeExtension(Path.Combine(folder, name), Path.GetExtension(ReviewEx.OXl.ActiveWorkbook.Name));
+            return Path.Combine(folder, name + Path.GetExtension(ReviewEx.OXl.ActiveWorkbook.Name));
         }
 
         /// <summary>
@@ -258,7 +259,7 @@ namespace Review {
                 name = MakeValidFileName(name);
             }
 
-            return Path.ChangeExtension(Path.Combine(folder, name), Path.GetExtension(ReviewEx.OXl.ActiveWorkbook.Name));
+            return Path.Combine(folder, name + Path.GetExtension(ReviewEx.OXl.ActiveWorkbook.Name));
         }
 
         /// <summary>
@@ -297,7 +298,8 @@ namespace Review {
                 var tempFilePdf = Path.ChangeExtension(tempFile, ".pdf");
                 ReviewEx.OXl.ActiveWorkbook.SaveCopyAs(tempFileXlsx);
                 SaveAndClose(ReviewEx.Wbs.Open(tempFileXlsx));
-                System.Diagnostics.Process.Start(tempFilePdf);
+                // With every sheet hidden or excluded no PDF is written.
+                if (File.Exists(tempFilePdf)) System.Diagnostics.Process.Start(tempFilePdf);
             }
             finally {
                 ReviewEx.ExcelUpdateOn();
@@ -398,7 +400,7 @@ namespace Review {
             finally {
                 wb.Close();
                 try {
-                    Marshal.FinalReleaseComObject(reportXlsxFile);
+                    Marshal.FinalReleaseComObject(wb);
                 }
                 catch {
                 }

@@ -44,15 +44,14 @@ namespace Review
 
             var dt = ReviewEx.DataSet.Ds.Tables[dataTableName];
             var tempReportName = Path.Combine(tempPath, filePart1);
-            var tempReportNameXlsb = Path.ChangeExtension(tempReportName, "xlsb");
-            var tempReportNamePdf = Path.ChangeExtension(tempReportName, "pdf");
+            var tempReportNameXlsb = tempReportName + ".xlsb";
+            var tempReportNamePdf = tempReportName + ".pdf";
 
             var reportName = Path.Combine(destPathName, filePart1);
-            var destReportNameXlsb = Path.ChangeExtension(reportName, "xlsb");
-            var destReportNamePdf = Path.ChangeExtension(reportName, "pdf");
+            var destReportNameXlsb = reportName + ".xlsb";
+            var destReportNamePdf = reportName + ".pdf";
 
-            var currentFileTemp = Path.ChangeExtension(Path.Combine(tempPath, Path.GetFileNameWithoutExtension(wb.Name) + "_temp"),
-                Path.GetExtension(wb.Name));
+            var currentFileTemp = Path.Combine(tempPath, Path.GetFileNameWithoutExtension(wb.Name) + "_temp" + Path.GetExtension(wb.Name));
 
             var reportsToRemove = 0;
             if (File.Exists(destReportNameXlsb))
@@ -128,6 +127,7 @@ namespace Review
             }
 
             var progressFile = Path.GetTempFileName();
+            Excel.Workbook combinedWb = null, newWb = null;
             ReviewEx.ExcelUpdateOff();
             ReviewEx.OXl.DisplayAlerts = false;
             ReviewEx.OXl.Caption = "[REPORTING]"; 
@@ -139,7 +139,7 @@ namespace Review
                 // the same state.
                 wb.SaveCopyAs(currentFileTemp);
 
-                var combinedWb = ReviewEx.Wbs.Add();
+                combinedWb = ReviewEx.Wbs.Add();
                 // The combined workbook is saved under the temp name first so it has an xlsb file
                 // identity before sheets are copied into it. The temp file is deleted once the
                 // final copy is saved.
@@ -169,7 +169,7 @@ namespace Review
                     // recalculate until the names are set. A single forced full calculation then
                     // follows.
                     ReviewEx.OXl.Calculation = XlCalculation.xlCalculationManual;
-                    var newWb = ReviewEx.Wbs.Open(currentFileTemp);
+                    newWb = ReviewEx.Wbs.Open(currentFileTemp);
                     var view = newWb.ActiveSheet as Excel.Worksheet;
                     if (view != null)
                     {
@@ -369,6 +369,22 @@ namespace Review
 
                 MessageBox.Show(exception.ToString());
                 Logger.Write(exception);
+                // The workbooks opened here are closed, so the Saved flags below line up again.
+                try
+                {
+                    newWb?.Close(false);
+                }
+                catch
+                {
+                }
+
+                try
+                {
+                    combinedWb?.Close(false);
+                }
+                catch
+                {
+                }
             }
             finally
             {

@@ -19,8 +19,8 @@ namespace Review {
             Directory.CreateDirectory(folder);
             var folderTemp = GetTempFolder();
             var fileName = Path.Combine(folder, batchTitle);
-            var fileXlsx = Path.ChangeExtension(fileName, Path.GetExtension(ReviewEx.OXl.ActiveWorkbook.FullName));
-            var filePdf = Path.ChangeExtension(fileName, ".pdf");
+            var fileXlsx = fileName + Path.GetExtension(ReviewEx.OXl.ActiveWorkbook.FullName);
+            var filePdf = fileName + ".pdf";
             int filesExisting = 0;
             if (File.Exists(fileXlsx)) filesExisting++;
             if (File.Exists(filePdf)) filesExisting++;
@@ -40,7 +40,7 @@ namespace Review {
                 return;
             }
             // From here on fileXlsx points to the temp copy, not the final file.
-            fileXlsx = Path.ChangeExtension(Path.Combine(folderTemp, batchTitle), Path.GetExtension(ReviewEx.OXl.ActiveWorkbook.FullName));
+            fileXlsx = Path.Combine(folderTemp, batchTitle + Path.GetExtension(ReviewEx.OXl.ActiveWorkbook.FullName));
             ReviewEx.ExcelUpdateOff();
             ReviewEx.OXl.DisplayAlerts = false;
             ReviewEx.OXl.Caption = "[REPORTING]";
@@ -54,6 +54,9 @@ namespace Review {
                 }
                 catch { }
                 Logger.Write(e);
+                // The copy left behind is no report, so it is not copied to the reports folder.
+                try { File.Delete(fileXlsx); } catch { }
+                MessageBox.Show($"The report failed: {e.Message}", "Review for MassHunter", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally {
                 ReviewEx.OXl.Caption = "Review";

@@ -32,9 +32,13 @@ namespace Review {
             foreach (Microsoft.Office.Interop.Excel.Name name in ReviewEx.OXl.ActiveWorkbook.Names) {
                 // The name's value is formula text such as "=12", so "=" is removed before
                 // parsing.
-                if (name.Name.Equals("CompoundID", StringComparison.InvariantCultureIgnoreCase) && Int16.TryParse(name.Value.Replace("=", ""), out compoundId)) break;
+                if (name.Name.Equals("CompoundID", StringComparison.InvariantCultureIgnoreCase) && Int16.TryParse(name.Value.Replace("=", ""), out var id)) {
+                    compoundId = id;
+                    break;
+                }
             }
-            // Stays at -1 unless a CompoundID name parses, so a template without one does nothing.
+            // Stays at -1 unless a CompoundID name parses, so a template without one, or with one
+            // that refers to a cell, does nothing.
             if (compoundId < 0) return;
             // Only the first matching row is used. If no row matches, only the saved flags are
             // restored and the temp folder is copied.
@@ -75,6 +79,9 @@ namespace Review {
                     }
                     catch { }
                     Logger.Write(e);
+                    // The copy left behind is no report, so it is not copied to the reports folder.
+                    try { File.Delete(fileName); } catch { }
+                    MessageBox.Show($"The report failed: {e.Message}", "Review for MassHunter", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 finally {
                     ReviewEx.OXl.Caption = "Review";

@@ -94,11 +94,12 @@ namespace Review
             ReviewEx.OXl.Visible = true;
             ReviewEx.OXl.Caption = "[REPORTING]";
 
+            string progressMonitorFile = Path.GetTempFileName();
+            Workbook child = null;
             try
             {
                 int i = 0;
                 int nFils = dataFiles.Count;
-                string progressMonitorFile = Path.GetTempFileName();
                 string pthSelf = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 WriteAllTextRetry(progressMonitorFile, "Creating reports per sample");
                 Process.Start(Path.Combine(pthSelf, @"ProgressMonitor.exe"), $"\"{progressMonitorFile}\"");
@@ -115,7 +116,7 @@ namespace Review
                     // Each report is saved and opened in the temp folder first, then copied into
                     // the sample folder.
                     ReviewEx.OXl.ActiveWorkbook.SaveCopyAs(path);
-                    Workbook child = ReviewEx.Wbs.Open(path);
+                    child = ReviewEx.Wbs.Open(path);
                     ReviewEx.Unprotect(child);
 
                     var sampleId = dataFile.Field<short>("SampleID");
@@ -136,6 +137,21 @@ namespace Review
                     i++;
                 }
 
+                ExploreReports(sampleReportsFolder);
+            }
+            catch (Exception error)
+            {
+                // On error the child workbook is closed and the user told; the finally block
+                // still ends the progress monitor and restores Excel's caption, visibility,
+                // updates and alerts.
+                try { child?.Close(false); } catch { }
+                try { ReviewEx.OXl.Caption = "Review"; } catch { }
+
+                Logger.Write(error);
+                MessageBox.Show($"The reports are incomplete: {error.Message}", "Review for MassHunter", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
                 try
                 {
                     if (File.Exists(progressMonitorFile))
@@ -145,18 +161,6 @@ namespace Review
                 }
                 catch { }
 
-                ExploreReports(sampleReportsFolder);
-            }
-            catch (Exception error)
-            {
-                // On error the failure is only logged; the finally block still restores Excel's
-                // caption, visibility, updates and alerts.
-                try { ReviewEx.OXl.Caption = "Review"; } catch { }
-
-                Logger.Write(error);
-            }
-            finally
-            {
                 try { ReviewEx.OXl.Caption = "Review"; } catch { }
                 try { ReviewEx.OXl.Visible = true; } catch { }
                 try { ReviewEx.ExcelUpdateOn(); } catch { }

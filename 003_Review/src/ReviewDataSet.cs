@@ -65,6 +65,7 @@ namespace Review {
             }
             catch (Exception ex) {
                 Logger.Write(ex);
+                System.Windows.Forms.MessageBox.Show($"Error while loading the batch: {ex.Message}", "Review for MassHunter", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
             finally {
                 WaitForm.AppendDone("LoadBatchDataSet");
@@ -224,7 +225,10 @@ namespace Review {
                 WaitForm.AppendDone("ReviewDataSetAddon");
             }
             catch (Exception ex) {
+                // The steps after the failing one are skipped, so the user is told that the batch
+                // is served incomplete.
                 Logger.Write(ex);
+                System.Windows.Forms.MessageBox.Show($"The batch is loaded incompletely: {ex.Message}", "Review for MassHunter", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
             WaitForm.AppendDone("ExtendDataSet");
         }
@@ -513,8 +517,7 @@ namespace Review {
                 // PeakID.
                 if (RowValue(tcr, "PrimaryHitPeakID", (short)-1) != (short)pr["PeakID"]) {
                     DataRow[] pqrs = pr.GetChildRows(pp);
-                    if (pqrs.Length != 0) {
-                        DataRow pqr = pqrs[0];
+                    foreach (DataRow pqr in pqrs) {
                         // Ratios already stored in the batch are kept. Only null ratios are filled
                         // in.
                         if (pqr.IsNull("QualifierResponseRatio")) {

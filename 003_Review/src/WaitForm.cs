@@ -73,6 +73,8 @@ namespace Review {
         }
 
         protected override void Dispose(bool disposing) {
+            // The static idle event would keep the closed form and go on calling it.
+            Application.Idle -= ApplicationOnIdle;
             if (disposing && components != null)
                 components.Dispose();
             base.Dispose(disposing);

@@ -1,5 +1,4 @@
 using Microsoft.Office.Interop.Excel;
-using System.Text;
 
 namespace Review {
     /// <summary>
@@ -45,18 +44,15 @@ namespace Review {
             return range.Resize[rows, columns];
         }
 
-        public static string Address(this Range range, bool fixedRow, bool fixedColumn) {
-            var address = new StringBuilder(
-                range.get_Address(
-                    RowAbsolute: true,
-                    ColumnAbsolute: true,
-                    ReferenceStyle: XlReferenceStyle.xlA1));
-            if (!fixedColumn)
-                address.Replace("$", "", 2, 1);
-            if (!fixedRow)
-                address.Replace("$", "", 0, 1);
-
-            return address.ToString();
+        /// <summary>
+        /// The first flag keeps the column's "$", the second the row's, as the starter tables use
+        /// them: Address(true, false) of B5 gives "$B5".
+        /// </summary>
+        public static string Address(this Range range, bool fixedColumn, bool fixedRow) {
+            return range.get_Address(
+                    RowAbsolute: fixedRow,
+                    ColumnAbsolute: fixedColumn,
+                    ReferenceStyle: XlReferenceStyle.xlA1);
         }
 
         /// <summary>

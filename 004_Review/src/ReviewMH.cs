@@ -95,26 +95,40 @@ namespace Review
                     var timerUpdate = new System.Timers.Timer() { Interval = 50 };
                     timerUpdate.Elapsed += (a, b) =>
                     {
-                        if (AddIn.IuiState._AppCommandContext != null)
+                        // A tick that finds an earlier tick or a batch change still at work is
+                        // skipped, so the deadline and the ids are read and written by one at a
+                        // time.
+                        if (!System.Threading.Monitor.TryEnter(NavigateLock))
                         {
-                            // Both ids start at -1, so the first real selection counts as a
-                            // change. Each change pushes the deadline 200 ms ahead, so quick
-                            // clicking sends one navigation only after the selection has stayed
-                            // the same for 200 ms.
-                            if (this._toExcelCompoundId != Review.AddIn.IuiState.CurrentCompoundId || this._toExcelSampleId != Review.AddIn.IuiState.CurrentSampleId)
+                            return;
+                        }
+                        try
+                        {
+                            if (AddIn.IuiState._AppCommandContext != null)
                             {
-                                this._toExcelCompoundId = AddIn.IuiState.CurrentCompoundId;
-                                this._toExcelSampleId = AddIn.IuiState.CurrentSampleId;
-                                _navigateMassHunterTime = DateTime.Now.AddMilliseconds(200);
-                                this.SavePos("Report");
+                                // Both ids start at -1, so the first real selection counts as a
+                                // change. Each change pushes the deadline 200 ms ahead, so quick
+                                // clicking sends one navigation only after the selection has
+                                // stayed the same for 200 ms.
+                                if (this._toExcelCompoundId != Review.AddIn.IuiState.CurrentCompoundId || this._toExcelSampleId != Review.AddIn.IuiState.CurrentSampleId)
+                                {
+                                    this._toExcelCompoundId = AddIn.IuiState.CurrentCompoundId;
+                                    this._toExcelSampleId = AddIn.IuiState.CurrentSampleId;
+                                    _navigateMassHunterTime = DateTime.Now.AddMilliseconds(200);
+                                    this.SavePos("Report");
+                                }
+                                if (DateTime.Now > _navigateMassHunterTime)
+                                {
+                                    // The deadline is reset before the call, so each deadline
+                                    // fires once.
+                                    _navigateMassHunterTime = DateTime.Now.AddYears(1);
+                                    NavigateFromMassHunterNow(AddIn.IuiState.CurrentSampleId, AddIn.IuiState.CurrentCompoundId);
+                                }
                             }
-                            if (DateTime.Now > _navigateMassHunterTime)
-                            {
-                                // The deadline is reset before the call, so each deadline fires
-                                // once.
-                                _navigateMassHunterTime = DateTime.Now.AddYears(1);
-                                NavigateFromMassHunterNow(AddIn.IuiState.CurrentSampleId, AddIn.IuiState.CurrentCompoundId);
-                            }
+                        }
+                        finally
+                        {
+                            System.Threading.Monitor.Exit(NavigateLock);
                         }
                     };
                     timerUpdate.Start();
@@ -142,11 +156,19 @@ namespace Review
         /// Static, so it is shared across instances.
         /// </summary>
         static DateTime _navigateMassHunterTime;
+        /// <summary>
+        /// Held by the selection timer's tick and by a batch change, which run on different
+        /// threads.
+        /// </summary>
+        static readonly object NavigateLock = new object();
         void NavigateFromMassHunterLater()
         {
             try
             {
-                _navigateMassHunterTime = DateTime.Now.AddMilliseconds(200);
+                lock (NavigateLock)
+                {
+                    _navigateMassHunterTime = DateTime.Now.AddMilliseconds(200);
+                }
             }
             catch { }
         }
@@ -171,27 +193,31 @@ namespace Review
         }
         void ChangeBatchFromMassHunter()
         {
-            try
+            // The selection timer's ticks wait until the batch is in Excel.
+            lock (NavigateLock)
             {
-                if (string.IsNullOrWhiteSpace(AddIn.BatchFile))
+                try
                 {
-                    return;
+                    if (string.IsNullOrWhiteSpace(AddIn.BatchFile))
+                    {
+                        return;
+                    }
+                    AddIn.RegisterDdeServer();
+                    this.OXl.Run("MH.OnBatchFileChanged", AddIn.BatchFile, AddIn.IuiState.CurrentSampleId, AddIn.IuiState.CurrentCompoundId,
+                        Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
+                        Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
+                        Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                    // The selection is cleared with -1, -1 before the current ids are sent, so the
+                    // workbook gets a reset after every batch change.
+                    this.OXl.Run("MH.OnSelectionChanged", -1, -1,
+                        Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
+                        Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
+                        Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
+                        Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                    NavigateFromMassHunterNow(AddIn.IuiState.CurrentSampleId, AddIn.IuiState.CurrentCompoundId);
                 }
-                AddIn.RegisterDdeServer();
-                this.OXl.Run("MH.OnBatchFileChanged", AddIn.BatchFile, AddIn.IuiState.CurrentSampleId, AddIn.IuiState.CurrentCompoundId,
-                    Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-                    Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-                    Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                // The selection is cleared with -1, -1 before the current ids are sent, so the
-                // workbook gets a reset after every batch change.
-                this.OXl.Run("MH.OnSelectionChanged", -1, -1,
-                    Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-                    Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-                    Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-                    Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                NavigateFromMassHunterNow(AddIn.IuiState.CurrentSampleId, AddIn.IuiState.CurrentCompoundId);
+                catch { }
             }
-            catch { }
         }
         short _toExcelCompoundId = -1;
         short _toExcelSampleId = -1;

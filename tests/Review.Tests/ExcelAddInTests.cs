@@ -105,15 +105,35 @@ namespace Review.Tests {
             Assert.Equal(0.1, excel.Evaluate("=MH.TargetCompound(\"CurveC\",1,\"Benzene\")"));
             // A missing concentration beyond the calibration range counts as over range.
             Assert.Equal(double.PositiveInfinity, excel.Evaluate("=MH.TargetCompound(\"P.FinalConcentration\",\"Sample1.d\",\"Toluene\")"));
-            // The ratio of a qualifier on a peak other than the primary one is computed and judged.
+            // The ratio of each qualifier on a peak other than the primary one is computed and judged.
             var ds = ReviewEx.DataSet.Ds;
             var qualifier = ds.Tables["PeakQualifier"].Select("SampleID=4 AND CompoundID=2 AND PeakID=2 AND QualifierID=0").Single();
             var peak = ds.Tables["Peak"].Select("SampleID=4 AND CompoundID=2 AND PeakID=2").Single();
             Assert.Equal((double) qualifier["Area"] / (double) peak["Area"] * 100, (double) qualifier["QualifierResponseRatio"], 6);
             Assert.False(qualifier.IsNull("OutlierQualifierOutOfLimits"));
+            var second = ds.Tables["PeakQualifier"].Select("SampleID=4 AND CompoundID=2 AND PeakID=2 AND QualifierID=1").Single();
+            Assert.Equal((double) second["Area"] / (double) peak["Area"] * 100, (double) second["QualifierResponseRatio"], 6);
             // A compound is qualified when no qualifier of its first peak is out of limits.
             Assert.Equal(true, excel.Evaluate("=MH.TargetCompound(\"P.Qualified\",\"QC1.d\",\"Benzene\")"));
             Assert.Equal(false, excel.Evaluate("=MH.TargetCompound(\"P.Qualified\",\"QC1.d\",\"Toluene\")"));
+        }
+
+        [Fact]
+        public void BatchLoadTellsWhatItCannotLoad() {
+            var excel = Excel();
+            var missing = Path.Combine(Path.GetTempPath(), "ReviewTests", "Missing", "QuantResults", "Missing.batch.bin");
+            Assert.Equal(new[] { "Review for MassHunter" }, Answering(() => excel.Run("MH.OnBatchFileChanged", missing, (short) 1, (short) 2)));
+            // A step of the batch's extension that fails leaves the rest undone, which is told.
+            var noArea = CopyBatch((ds, folder) => ds.Tables["PeakQualifier"].Select("SampleID=4 AND CompoundID=2 AND PeakID=2 AND QualifierID=0").Single()["Area"] = DBNull.Value);
+            Assert.Equal(new[] { "Review for MassHunter" }, Answering(() => excel.Run("MH.OnBatchFileChanged", noArea, (short) 1, (short) 2)));
+            Assert.Null(ReviewEx.DataSet.Fds);
+            // A curve formula that cannot be read is only logged, at the frame that threw it, and
+            // its curve stays 0.
+            var noEquals = CopyBatch((ds, folder) => ds.Tables["TargetCompound"].Select("CompoundID=3").Single(r => (short) r["SampleID"] == 1)["CurveFitFormula"] = "1.8*x+0.05");
+            Assert.Empty(Answering(() => excel.Run("MH.OnBatchFileChanged", noEquals, (short) 1, (short) 2)));
+            Assert.NotNull(ReviewEx.DataSet.Fds);
+            Assert.Equal(0.0, excel.Evaluate("=MH.TargetCompound(\"CurveB\",1,\"Toluene\")"));
+            Assert.Equal(2.5, excel.Evaluate("=MH.TargetCompound(\"CurveB\",1,\"Benzene\")"));
         }
 
         [Fact]
@@ -213,17 +233,21 @@ namespace Review.Tests {
         [Fact]
         public void InsertCommandsWriteTheStarterTables() {
             var excel = Excel(CopyBatch(), 1, 2);
-            excel.At("A1").Select();
+            // Past column Z too, a row's field keeps its column fixed and its row relative.
+            excel.At("AA1").Select();
             excel.PressRibbonControl("btnInsertSampleHeader");
-            Assert.Equal("DataFileName", excel.At("A1").Value);
-            Assert.Equal("=MH.DataFileName", excel.At("C1").Formula);
-            Assert.Equal("=MH.Batch($A2,$C$1)", excel.At("C2").Formula);
+            Assert.Equal("DataFileName", excel.At("AA1").Value);
+            Assert.Equal("=MH.DataFileName", excel.At("AC1").Formula);
+            Assert.Equal("=MH.Batch($AA2,$AC$1)", excel.At("AC2").Formula);
 
-            excel.At("A20").Select();
+            // The accuracy formulas read their field from the P.Accuracy cell, whatever the
+            // selection's size.
+            excel.At("A20:B21").Select();
             excel.PressRibbonControl("btnInsertLevelTable");
             Assert.Equal("=Transpose(MH.Match(\"Batch\",\"DataFileName\",\"AcqDateTime\",\"SampleType\",\"Calibration|QC\"))", excel.At("D20").FormulaArray);
             Assert.Equal("$D$20:$F$20", excel.At("D20").CurrentArray.get_Address(true, true, XlReferenceStyle.xlA1));
             Assert.Equal("Benzene", excel.At("C26").Value);
+            Assert.Equal("=MH.TargetCompound($A$20,D$20,$C26)", excel.At("D26").Formula);
 
             excel.At("A40").Select();
             excel.PressRibbonControl("btnInsertMatrixTable");

@@ -25,6 +25,9 @@ namespace Review.Tests {
             var binary = Path.Combine(folder, "binary.lic");
             System.Data.ZipDataSet.WriteAsZip(License(), binary);
             Assert.Equal("US12345678", System.Data.ZipDataSet.ReadFromZip(binary).Tables["License"].Rows[0]["SerialNumber"]);
+            // Reading asks for read access only, so a file another reader holds opens too.
+            using (new FileStream(binary, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.Equal("US12345678", System.Data.ZipDataSet.ReadFromZip(binary).Tables["License"].Rows[0]["SerialNumber"]);
             // An archive without the data set gives null.
             File.Delete(xml);
             using (System.IO.Compression.ZipFile.Open(xml, System.IO.Compression.ZipArchiveMode.Create)) { }

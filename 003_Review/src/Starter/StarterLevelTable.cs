@@ -96,11 +96,11 @@ namespace Review.Starter {
                     selection.SetFormula(row, col, f, "BOLD", "", XlHAlign.xlHAlignRight);
                     row++;
 
-                    // One accuracy cell per compound; the formula reads the compound name from
-                    // column three of the same row.
+                    // One accuracy cell per compound; the formula reads the field from the
+                    // P.Accuracy cell and the compound name from column three of the same row.
                     for (int j = 0; j < names.Count(); j++) {
                         selection.SetFormula(row, col, f, "", "", XlHAlign.xlHAlignLeft);
-                        f = String.Format("=MH.TargetCompound({0},{1},{2})", selection.Address(true, true), selection.Cell(1, col).Address(false, true), selection.Cell(row, 3).Address(true, false));
+                        f = String.Format("=MH.TargetCompound({0},{1},{2})", xLevelAccuracy.Address(true, true), selection.Cell(1, col).Address(false, true), selection.Cell(row, 3).Address(true, false));
                         selection.SetFormula(row, col, f, "", "0", XlHAlign.xlHAlignRight);
                         row++;
                     }

@@ -13,7 +13,7 @@ namespace System.Data
         public static DataSet ReadFromZip(string filename)
         {
 
-            using (Package package = Package.Open(filename, FileMode.Open))
+            using (Package package = Package.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 PackagePartCollection pc = package.GetParts();
 
