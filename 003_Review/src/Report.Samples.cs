@@ -138,13 +138,7 @@ namespace Review
           }
           catch { }
           Logger.Write(ex);
-          // The copy left behind is no report, so it is not copied to the reports folder.
-          try
-          {
-            File.Delete(reportName);
-          }
-          catch { }
-          MessageBox.Show($"The report failed: {ex.Message}", "Review for MassHunter", MessageBoxButtons.OK, MessageBoxIcon.Error);
+          ReportFailed(reportName, ex);
         }
         finally
         {

@@ -476,6 +476,18 @@ namespace Review {
         }
 
         /// <summary>
+        /// Ends a single report that failed: the copy it was making is no report, so it is deleted
+        /// before the temp folder is copied to the reports folder, and the user is told.
+        /// </summary>
+        protected static void ReportFailed(string copy, Exception e) {
+            try {
+                File.Delete(copy);
+            }
+            catch { }
+            MessageBox.Show($"The report failed: {e.Message}", "Review for MassHunter", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        /// <summary>
         /// Tries up to 5 times with 50 ms pauses, about 250 ms in all. After that it gives up
         /// without an error.
         /// </summary>

@@ -54,9 +54,7 @@ namespace Review {
                 }
                 catch { }
                 Logger.Write(e);
-                // The copy left behind is no report, so it is not copied to the reports folder.
-                try { File.Delete(fileXlsx); } catch { }
-                MessageBox.Show($"The report failed: {e.Message}", "Review for MassHunter", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                ReportFailed(fileXlsx, e);
             }
             finally {
                 ReviewEx.OXl.Caption = "Review";

@@ -79,9 +79,7 @@ namespace Review {
                     }
                     catch { }
                     Logger.Write(e);
-                    // The copy left behind is no report, so it is not copied to the reports folder.
-                    try { File.Delete(fileName); } catch { }
-                    MessageBox.Show($"The report failed: {e.Message}", "Review for MassHunter", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    ReportFailed(fileName, e);
                 }
                 finally {
                     ReviewEx.OXl.Caption = "Review";
