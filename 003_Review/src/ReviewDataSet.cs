@@ -499,13 +499,10 @@ namespace Review {
             Ds.EnforceConstraints = false;
             DataTable targetCompoundTable = Ds.Tables["TargetCompound"];
             DataTable mainPeakTable = Ds.Tables["Peak"];
-            DataTable targetQualifierTable = Ds.Tables["TargetQualifier"];
-            // The names look swapped, but they are used consistently. pCol is the compound-level
-            // "P.Qualified" column and cCol is the peak-level "Qualified" column.
-            DataColumn pCol = new DataColumn("P.Qualified", typeof(bool));
-            DataColumn cCol = new DataColumn("Qualified", typeof(bool));
-            targetCompoundTable.Columns.Add(pCol);
-            mainPeakTable.Columns.Add(cCol);
+            DataColumn compoundQualifiedCol = new DataColumn("P.Qualified", typeof(bool));
+            DataColumn peakQualifiedCol = new DataColumn("Qualified", typeof(bool));
+            targetCompoundTable.Columns.Add(compoundQualifiedCol);
+            mainPeakTable.Columns.Add(peakQualifiedCol);
             DataRelation tcp = Ds.Relations["FK_TargetCompound_Peak"];
             DataRelation pp = Ds.Relations["FK_Peak_PeakQualifier"];
             DataRelation tctq = Ds.Relations["FK_TargetCompound_TargetQualifier"];
@@ -533,23 +530,23 @@ namespace Review {
                             double r = RowValue(tqr, "RelativeResponse", double.NaN);
                             bool rel = string.Equals("Relative", RowValue(tcr, "UncertaintyRelativeOrAbsolute", ""), StringComparison.InvariantCultureIgnoreCase);
                             double u = RowValue(tqr, "Uncertainty", double.NaN);
-                            double u_ = r - u;
-                            double _u = r + u;
+                            double lower = r - u;
+                            double upper = r + u;
                             // With a relative uncertainty the window is a percentage of the
                             // expected ratio. Example: r = 40 and u = 20 give f = 8, so the window
                             // is 32 to 48. With an absolute u of 20 it would be 20 to 60.
                             if (rel) {
                                 double f = (r * u) / 100;
-                                u_ = r - f;
-                                _u = r + f;
+                                lower = r - f;
+                                upper = r + f;
                             }
                             pqr["QualifierResponseRatio"] = ratio;
                             // A ratio inside the window leaves OutlierQualifierOutOfLimits null,
                             // which the second loop counts as a passing qualifier.
-                            if (ratio < u_) {
+                            if (ratio < lower) {
                                 pqr["OutlierQualifierOutOfLimits"] = "Low";
                             }
-                            else if (ratio > _u) {
+                            else if (ratio > upper) {
                                 pqr["OutlierQualifierOutOfLimits"] = "High";
                             }
                         }
@@ -567,7 +564,7 @@ namespace Review {
                     // qualifier on the first peak with no out-of-limits flag. Example: 3 target
                     // qualifiers and 2 unflagged peak qualifiers give false.
                     int nc = ptrs[0].GetChildRows(pp).Count(peakQualifierRow => peakQualifierRow.IsNull("OutlierQualifierOutOfLimits"));
-                    tcr[pCol] = qc == nc;
+                    tcr[compoundQualifiedCol] = qc == nc;
                     ptrs[0]["Qualified"] = qc == nc;
                 }
             }
@@ -586,7 +583,6 @@ namespace Review {
             WaitForm.AppendStart("UpdateFieldsTable");
             DataTable dt = Fds.Tables["Fields"];
             dt.Rows.Clear();
-            DataTable peakDt = Ds.Tables["Peak"];
             foreach (DataTable table in Ds.Tables) {
                 string filter = "";
                 if (table.Columns.Contains("SampleID")) {
@@ -604,19 +600,17 @@ namespace Review {
                 foreach (string field in GetTableFieldList(table.TableName)) {
                     string fieldType = "";
                     object fieldValue = null;
-                    DataTable fieldTable = table;
-                    string fieldOnly = field;
                     // When no row matches the filter, the field is still listed, with an empty
                     // type and a null value.
                     if (rows.Length != 0) {
-                        DataRow row = rows.Length != 0 ? rows[0] : null;
-                        if (!fieldTable.Columns.Contains(fieldOnly)) {
+                        DataRow row = rows[0];
+                        if (!table.Columns.Contains(field)) {
                             continue;
                         }
-                        string[] ts = fieldTable.Columns[fieldOnly].DataType.ToString().Split('.');
+                        string[] ts = table.Columns[field].DataType.ToString().Split('.');
                         if (ts.Length != 0) { fieldType = ts[ts.Length - 1]; }
-                        if (fieldTable.Columns.Contains(fieldOnly) && row != null && !row.IsNull(fieldOnly)) {
-                            fieldValue = row[fieldOnly];
+                        if (table.Columns.Contains(field) && row != null && !row.IsNull(field)) {
+                            fieldValue = row[field];
                         }
                     }
                     dt.Rows.Add(new object[] { table.TableName, field, fieldType, fieldValue });
@@ -650,16 +644,16 @@ namespace Review {
             try {
                 // The dataset's extended properties are copied into columns of one BatchInfo row
                 // with key 0. This makes them available to relations and to the field catalogue.
-                DataTable ds = Ds.Tables.Add("BatchInfo");
+                DataTable batchInfoTable = Ds.Tables.Add("BatchInfo");
                 DataColumn pk = new DataColumn("BatchID", typeof(short));
-                ds.Columns.Add(pk);
-                ds.PrimaryKey = new DataColumn[] { pk };
-                ds.Rows.Add((short)0);
+                batchInfoTable.Columns.Add(pk);
+                batchInfoTable.PrimaryKey = new DataColumn[] { pk };
+                batchInfoTable.Rows.Add((short)0);
                 foreach (DictionaryEntry dictionaryEntry in Ds.ExtendedProperties) {
                     // A null property value gets an object column, since there is no value to take
                     // a type from.
-                    DataColumn nc = ds.Columns.Add((string)dictionaryEntry.Key, dictionaryEntry.Value == null ? typeof(object) : dictionaryEntry.Value.GetType());
-                    ds.Rows[0].SetField(nc, dictionaryEntry.Value);
+                    DataColumn nc = batchInfoTable.Columns.Add((string)dictionaryEntry.Key, dictionaryEntry.Value == null ? typeof(object) : dictionaryEntry.Value.GetType());
+                    batchInfoTable.Rows[0].SetField(nc, dictionaryEntry.Value);
                 }
             }
             catch (Exception ex) {
