@@ -335,7 +335,7 @@ namespace Review {
                 ReviewEx.OXl.Calculate();
                 PerformanceLog("SC 5");
                 // Copy charts and finalize worksheets.
-                int copyChartCount = 0;
+                int reportSheetCount = 0;
                 foreach (Worksheet ws in wb.Worksheets) {
                     // Each sheet is activated before Paste because Worksheet.Paste drops onto the
                     // active sheet.
@@ -346,10 +346,10 @@ namespace Review {
                     PerformanceLog("SC 7");
                     Report.FinalizeWorksheetContent(ws);
                     PerformanceLog("SC 8");
-                    if (addToReport) copyChartCount++;
+                    if (addToReport) reportSheetCount++;
                 }
                 // Every sheet was hidden or excluded, so there is nothing to report.
-                if (copyChartCount == 0) {
+                if (reportSheetCount == 0) {
                     deleteFileAfterReport = true;
                     return;
                 }

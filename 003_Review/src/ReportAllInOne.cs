@@ -21,7 +21,7 @@ namespace Review
         {
             var dataTableName = reportType == "Compound" ? "TargetCompound" : "Batch";
 
-            var wb = (Microsoft.Office.Interop.Excel.Workbook) ReviewEx.OXl.ActiveWorkbook;
+            var wb = ReviewEx.OXl.ActiveWorkbook;
             if (!Report.IsSavedAsFile(wb))
             {
                 MessageBox.Show("First save the template",@"Review for MassHunter",MessageBoxButtons.OK,MessageBoxIcon.Exclamation);
@@ -93,7 +93,7 @@ namespace Review
                 return;
             }
 
-            List<DataRow> sampleList;
+            List<DataRow> reportRows;
             if (reportType == "Compound")
             {
                 if (CompoundReportAllInOneForm.ShowForm() != DialogResult.OK)
@@ -103,13 +103,13 @@ namespace Review
                 // Compound mode takes only the rows of the current sample, ordered by the user's
                 // chosen field with empty values first, then by compound name. Batch mode takes every
                 // row in acquisition order.
-                sampleList = dt.AsEnumerable().Where(dr => dr.Field<short>("SampleID") == ReviewEx.SampleId)
+                reportRows = dt.AsEnumerable().Where(dr => dr.Field<short>("SampleID") == ReviewEx.SampleId)
                     .OrderBy(dr => !dr.IsNull(orderFieldName) ? dr.Field<object>(orderFieldName) : null)
                     .ThenBy(dr => dr.IsNull("CompoundName") ? "" : dr.Field<string>("CompoundName")).ToList();
             }
             else
             {
-                sampleList = dt.AsEnumerable().OrderBy(dr => dr.Field<DateTime>("AcqDateTime")).ToList();
+                reportRows = dt.AsEnumerable().OrderBy(dr => dr.Field<DateTime>("AcqDateTime")).ToList();
             }
 
             // Saved flags are captured by position in the Workbooks collection and restored by the
@@ -119,9 +119,8 @@ namespace Review
 
             {
                 var i = 0;
-                foreach (var t in ReviewEx.OXl.Workbooks)
+                foreach (Excel.Workbook o in ReviewEx.OXl.Workbooks)
                 {
-                    var o = (Microsoft.Office.Interop.Excel.Workbook) t;
                     workbookSaved[i++] = o.Saved;
                 }
             }
@@ -149,7 +148,7 @@ namespace Review
                 var numSheets = combinedWb.Worksheets.Count;
 
                 var reportAdd = 0;
-                var reportTotal = sampleList.Count;
+                var reportTotal = reportRows.Count;
                 var reportCount = 0;
 
                 var myPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -157,7 +156,7 @@ namespace Review
                 Report.WriteAllTextRetry(progressFile, $"Creating multi {reportType.ToLower()} report");
                 Process.Start(Path.Combine(myPath, "ProgressMonitor.exe"), $"\"{progressFile}\"");
 
-                foreach (var dr in sampleList)
+                foreach (var dr in reportRows)
                 {
                     // The percentage counts the row being started, e.g. with 4 rows the first pass
                     // shows 25% and the last 100%. An empty list never enters the loop, so no
@@ -432,9 +431,8 @@ namespace Review
 
             {
                 var i = 0;
-                foreach (var t in ReviewEx.OXl.Workbooks)
+                foreach (Excel.Workbook o in ReviewEx.OXl.Workbooks)
                 {
-                    var o = (Microsoft.Office.Interop.Excel.Workbook) t;
                     o.Saved = workbookSaved[i++];
                 }
             }

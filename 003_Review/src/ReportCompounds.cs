@@ -122,7 +122,7 @@ namespace Review
       ReviewEx.OXl.Caption = "[REPORTING]";
       // The temporary file is the channel to ProgressMonitor: its text is the progress caption,
       // and its deletion by the monitor signals a cancel.
-      var fileName = Path.GetTempFileName();
+      var progressFile = Path.GetTempFileName();
       Workbook report = null;
       try
       {
@@ -130,12 +130,12 @@ namespace Review
         var reportCount = compoundRows.Count;
         var executionPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-        // Write a message to the progressFileName text file. This is
+        // Write a message to the progress file. This is
         // the percentage that should be shown on the progress bar.
-        WriteAllTextRetry(fileName, string.Format("Creating reports per compound"));
+        WriteAllTextRetry(progressFile, "Creating reports per compound");
         // Inform the user by the progress bar. The progress bar is placed where the
         // user is working with Excel.
-        Process.Start(Path.Combine(executionPath, @"ProgressMonitor.exe"), "\"" + fileName + "\"");
+        Process.Start(Path.Combine(executionPath, @"ProgressMonitor.exe"), "\"" + progressFile + "\"");
 
         // With no target compounds the loop does nothing and only the empty folder is opened.
         foreach (var compoundRow in compoundRows)
@@ -144,8 +144,8 @@ namespace Review
 
           // The percentage counts the report being started, e.g. the first of 4 compounds shows
           // 25%.
-          var percentage = ((((double)reportIndex + 1) / (double)reportCount) * 100);
-          WriteAllTextRetry(fileName, string.Format("Creating reports per compound, {0:0}%", percentage));
+          var percentage = ((((double)reportIndex + 1) / reportCount) * 100);
+          WriteAllTextRetry(progressFile, string.Format("Creating reports per compound, {0:0}%", percentage));
 
           PerformanceLog("RC 1"); // Progress bar created
 
@@ -189,7 +189,7 @@ namespace Review
           reportIndex++;
 
           // Check whether the ProgressMonitor is still there.
-          if (!File.Exists(fileName))
+          if (!File.Exists(progressFile))
             // If the process monitor is *NOT* available, then the user has aborted the process by closing the ProgressMonitor windows.
             // THEREFORE cancel any further steps to be taken.
             break;
@@ -224,9 +224,9 @@ namespace Review
         // Remove the temporary file, the ProgressMonitor cannot do that.
         try
         {
-          if (File.Exists(fileName))
+          if (File.Exists(progressFile))
           {
-            File.Delete(fileName);
+            File.Delete(progressFile);
           }
         }
         catch

@@ -99,16 +99,16 @@ namespace Review
             try
             {
                 int i = 0;
-                int nFils = dataFiles.Count;
-                string pthSelf = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                int sampleCount = dataFiles.Count;
+                string executionPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 WriteAllTextRetry(progressMonitorFile, "Creating reports per sample");
-                Process.Start(Path.Combine(pthSelf, @"ProgressMonitor.exe"), $"\"{progressMonitorFile}\"");
+                Process.Start(Path.Combine(executionPath, @"ProgressMonitor.exe"), $"\"{progressMonitorFile}\"");
                 foreach (System.Data.DataRow dataFile in dataFiles)
                 {
                     System.Windows.Forms.Application.DoEvents();
                     // Percent of samples done including the current one, so the last sample shows
                     // 100.
-                    double progress = (i + 1) / (double)nFils * 100.0;
+                    double progress = (i + 1) / (double)sampleCount * 100.0;
 
                     WriteAllTextRetry(progressMonitorFile, $"Creating reports per sample, {progress:0}%");
 
