@@ -27,13 +27,13 @@ namespace Review.Starter {
 
             // Column three of the first row holds the compound name; the other compound rows read
             // their fields for it from the first data file.
-            var refFile = selection.Cell(row, 3).Address(true, true);
+            var refCompound = selection.Cell(row, 3).Address(true, true);
             foreach (var item in compoundCell) {
                 item.WriteField(selection, row, 1);
                 item.WriteTitle(selection, row, 2);
                 item.WriteFormula(selection, row, 3, row == 1
                         ? "=MH.CompoundName"
-                        : "=MH.TargetCompound(" + selection.Cell(row, 1).Address(true, false) + ",MH.FirstDataFileName," + refFile + ")");
+                        : "=MH.TargetCompound(" + selection.Cell(row, 1).Address(true, false) + ",MH.FirstDataFileName," + refCompound + ")");
                 row++;
             }
 
@@ -87,7 +87,7 @@ namespace Review.Starter {
             for (int i = 0; i < data.GetLength(0); i++) {
                 col = 1;
                 foreach (var item in sampleCell) {
-                    var format = "";
+                    var formula = "";
                     switch (item.Field) {
                         // The file name column is filled by the array formula, so it is skipped.
                         case "DataFileName":
@@ -96,15 +96,15 @@ namespace Review.Starter {
                         case "SampleName":
                         case "SampleType":
                         case "AcqDateTime":
-                            format = String.Format("=MH.Batch({0},{1})", selection.Cell(1, col).Address(false, true), selection.Cell(row, 1).Address(true, false));
+                            formula = String.Format("=MH.Batch({0},{1})", selection.Cell(1, col).Address(false, true), selection.Cell(row, 1).Address(true, false));
                             break;
                         default:
                             // Compound fields resolve through the name CompoundID, which has to
                             // exist in the workbook for these formulas to work.
-                            format = String.Format("=MH.TargetCompound({0},{1},CompoundID)", selection.Cell(1, col).Address(false, true), selection.Cell(row, 1).Address(true, false));
+                            formula = String.Format("=MH.TargetCompound({0},{1},CompoundID)", selection.Cell(1, col).Address(false, true), selection.Cell(row, 1).Address(true, false));
                             break;
                     }
-                    item.WriteFormula(selection, row, col++, format);
+                    item.WriteFormula(selection, row, col++, formula);
                 }
                 row++;
             }
