@@ -19,8 +19,8 @@ namespace Review
         {
             // Frame 0 is this method, so pIndex + 1 skips it and each wrapper adds one more.
             // MethodStart() called from LoadPos passes 1, so frame 2 is LoadPos.
-            MethodBase _MethodBase = new StackTrace().GetFrame(pIndex + 1).GetMethod();
-            Append(_MethodBase.DeclaringType + "." + _MethodBase.Name + " start");
+            MethodBase method = new StackTrace().GetFrame(pIndex + 1).GetMethod();
+            Append(method.DeclaringType + "." + method.Name + " start");
         }
         static public void MethodStartPerformance(int pIndex = 0)
         {
@@ -29,8 +29,8 @@ namespace Review
         }
         static public string MethodFinish(int pIndex = 0)
         {
-            MethodBase _MethodBase = new StackTrace().GetFrame(pIndex + 1).GetMethod();
-            Append(_MethodBase.DeclaringType + "." + _MethodBase.Name + " finish");
+            MethodBase method = new StackTrace().GetFrame(pIndex + 1).GetMethod();
+            Append(method.DeclaringType + "." + method.Name + " finish");
             // Time counts from the last MethodStartPerformance. The static stopwatch is shared,
             // and it is only started there, so without that call this returns "0ms".
             return string.Format("{0}ms", Stopwatch.ElapsedMilliseconds);
