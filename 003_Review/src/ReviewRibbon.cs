@@ -5,8 +5,6 @@ using System;
 using System.Reflection;
 using System.Resources;
 using System.Windows.Forms;
-using _Application = Microsoft.Office.Interop.Excel._Application;
-using _Workbook = Microsoft.Office.Interop.Excel._Workbook;
 
 namespace Review
 {
@@ -29,9 +27,9 @@ namespace Review
                 // images.
                 _images = new ResourceManager("Review.Images", Assembly.GetExecutingAssembly());
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -43,9 +41,9 @@ namespace Review
                 // Review.Images resources.
                 return _images.GetObject(imageId);
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
                 // Returning null lets the control load without an image instead of breaking the
                 // ribbon.
                 return null;
@@ -66,9 +64,9 @@ namespace Review
                 // message box is shown.
                 ribbon.ActivateTab("tabMHReview");
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -78,9 +76,9 @@ namespace Review
             {
                 _ribbon.Invalidate();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -94,9 +92,9 @@ namespace Review
             {
                 ReviewEx.DataSet.RunFieldBrowser();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -118,9 +116,9 @@ namespace Review
                 // pressed value passed in.
                 _ribbon.Invalidate();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -151,9 +149,9 @@ namespace Review
                 // the two handlers differ only in this argument.
                 ReviewEx.ArrayFit(false);
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -165,9 +163,9 @@ namespace Review
             {
                 ReviewEx.ArrayFit(true);
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -179,9 +177,9 @@ namespace Review
             {
                 ReviewEx.SelectCurrentArray();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -193,9 +191,9 @@ namespace Review
             {
                 Report.Preview();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -207,9 +205,9 @@ namespace Review
             {
                 Report.ExploreReports();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -221,9 +219,9 @@ namespace Review
             {
                 ReportBatch.Do();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -237,9 +235,9 @@ namespace Review
                 // to the same method.
                 ReportAllInOne.Do("Sample");
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -251,9 +249,9 @@ namespace Review
             {
                 ReportSamples.Do();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -265,9 +263,9 @@ namespace Review
             {
                 ReportSample.Do();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -279,9 +277,9 @@ namespace Review
             {
                 ReportAllInOne.Do("Compound");
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -293,9 +291,9 @@ namespace Review
             {
                 ReportCompounds.Do();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -307,9 +305,9 @@ namespace Review
             {
                 ReportCompound.Do();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -323,9 +321,9 @@ namespace Review
                 // the MH worksheet functions.
                 ReviewEx.SetHeaderCells("=MH.HideIfError({0})");
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -337,9 +335,9 @@ namespace Review
             {
                 ReviewEx.SetHeaderCells("=MH.HideIfFalse({0})");
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -353,9 +351,9 @@ namespace Review
                 // SetHideCells rather than a formula template.
                 ReviewEx.SetHideCells("HIDE");
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -367,9 +365,9 @@ namespace Review
             {
                 ReviewEx.SetHeaderCells("=MH.HideIfBlank({0})");
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -383,9 +381,9 @@ namespace Review
                 // the compound handler uses CompoundIDs the same way.
                 ReviewEx.SetName("SampleIDs");
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -397,9 +395,9 @@ namespace Review
             {
                 ReviewEx.SetName("CompoundIDs");
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -411,9 +409,9 @@ namespace Review
             {
                 ReviewEx.ShowLicense();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -425,9 +423,9 @@ namespace Review
             {
                 ReviewEx.MissingCompoundsToClipboard();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
     
@@ -439,9 +437,9 @@ namespace Review
             {
                 ReviewEx.InsertLevelTable();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }        
     
@@ -453,9 +451,9 @@ namespace Review
             {
                 ReviewEx.InsertMatrixTable();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -467,9 +465,9 @@ namespace Review
             {
                 ReviewEx.InsertSampleHeader();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -481,9 +479,9 @@ namespace Review
             {
                 ReviewEx.InsertSampleTable();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -495,9 +493,9 @@ namespace Review
             {
                 ReviewEx.InsertCompoundHeader();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -509,9 +507,9 @@ namespace Review
             {
                 ReviewEx.InsertCompoundTable();
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exception.Message);
+                MessageBox.Show(ex.Message);
             }
         }
     }
