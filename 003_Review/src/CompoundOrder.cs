@@ -1,7 +1,3 @@
-using NDde;
-using NDde.Client;
-using Agilent.MassSpectrometry.DataAnalysis;
-
 namespace Review {
     /// <summary>
     /// Ways of ordering compounds; the numeric values are fixed explicitly, so code that stores or

@@ -15,8 +15,6 @@ namespace System.Data
 
             using (Package package = Package.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                PackagePartCollection pc = package.GetParts();
-
                 Uri uriPart = PackUriHelper.CreatePartUri(new Uri(".\\" + Path.GetFileName("dataset.bin"), UriKind.Relative));
                 return ReadBinary(package.GetPart(uriPart).GetStream());
             }
